@@ -8,6 +8,11 @@ using System.Timers;
 namespace AsyncSocket
 {
     /// <summary>
+    /// Handler signature taking the receiving socket and the received bytes.
+    /// </summary>
+    public delegate void ReceiveDataHandler(AsyncMulticastSocket socket, byte[] data);
+
+    /// <summary>
     /// UDP socket joined to EndPoint's multicast group. Any socket error closes it. While it is
     /// closed, a 5 s timer tries to create it again.
     /// </summary>
