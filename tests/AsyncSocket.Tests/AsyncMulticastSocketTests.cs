@@ -1,0 +1,34 @@
+using System.Net;
+using System.Threading.Channels;
+using System.Threading.Tasks;
+using AsyncSocket;
+using Xunit;
+
+namespace AsyncSocket.Tests
+{
+    public class AsyncMulticastSocketTests
+    {
+        static Channel<byte[]> Receive(AsyncMulticastSocket socket)
+        {
+            var received = Channel.CreateUnbounded<byte[]>();
+            socket.ReceiveData += (s, data) => received.Writer.TryWrite(data);
+            return received;
+        }
+
+        [Fact]
+        public async Task TxOnlySocketSendsToGroupInOrder()
+        {
+            var group = new IPEndPoint(IPAddress.Parse("239.1.2.5"), 41020);
+            using (var rx = new AsyncMulticastSocket(group, 1, 1500, false))
+            using (var tx = new AsyncMulticastSocket(group, 1, 1500, true))
+            {
+                var received = Receive(rx);
+                tx.Send(new byte[] { 1, 2, 3, 4 }, 3);
+                tx.Send(new byte[] { 5, 6 }, 2);
+
+                Assert.Equal(new byte[] { 1, 2, 3 }, await UDPAsyncSocketTests.Next(received));
+                Assert.Equal(new byte[] { 5, 6 }, await UDPAsyncSocketTests.Next(received));
+            }
+        }
+    }
+}
