@@ -273,7 +273,10 @@ namespace AsyncSocket
 
             this.udpClient = udpClient;
 
-            StartReceive();
+            // A send-only socket is left unbound and posts no receive; the OS picks its port at
+            // the first send.
+            if (receiveEndPoint != null)
+                StartReceive();
         }
 
 

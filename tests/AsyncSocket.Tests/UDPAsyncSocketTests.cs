@@ -62,6 +62,21 @@ namespace AsyncSocket.Tests
         }
 
         [Fact]
+        public async Task UnboundSocketSends()
+        {
+            using (var rx = new UDPAsyncSocket(41014))
+            using (var tx = new UDPAsyncSocket())
+            {
+                var received = Receive(rx);
+                tx.SendAsync(new byte[] { 1, 2 }, new IPEndPoint(IPAddress.Loopback, 41014));
+                tx.SendAsync(new byte[] { 3 }, new IPEndPoint(IPAddress.Loopback, 41014));
+
+                Assert.Equal(new byte[] { 1, 2 }, (await Next(received)).Data);
+                Assert.Equal(new byte[] { 3 }, (await Next(received)).Data);
+            }
+        }
+
+        [Fact]
         public async Task AllAdapterSocketBroadcastsAndReceives()
         {
             using (var all = new AllAdapterBroadcastSocket(41015))
