@@ -69,9 +69,7 @@ namespace AsyncSocket
                 // then throws.
                 lock(recvAsyncOp)
                 {
-                    recvAsyncOp.Stop();
                     source = value;
-                    recvAsyncOp.Start();
                 }
             }
         }
@@ -308,6 +306,11 @@ namespace AsyncSocket
         {
             if (eventArgs.SocketError == SocketError.Success)
             {
+                // Once Source is set, only datagrams whose sender address equals it are raised.
+                IPAddress from = source;
+                if (from != null && !from.Equals(((IPEndPoint)eventArgs.RemoteEndPoint).Address))
+                    return;
+
                 // Copied out because eventArgs.Buffer is reused by the next receive.
                 byte[] data = new byte[eventArgs.BytesTransferred];
                 Buffer.BlockCopy(eventArgs.Buffer, 0, data, 0, data.Length);

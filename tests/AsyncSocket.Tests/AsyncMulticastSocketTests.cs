@@ -30,5 +30,26 @@ namespace AsyncSocket.Tests
                 Assert.Equal(new byte[] { 5, 6 }, await UDPAsyncSocketTests.Next(received));
             }
         }
+
+        [Fact]
+        public async Task SourceFiltersSendersAndKeepsTheSocketConnected()
+        {
+            var group = new IPEndPoint(IPAddress.Parse("239.1.2.6"), 41021);
+            using (var rx = new AsyncMulticastSocket(group, 1, 1500, false))
+            using (var tx = new AsyncMulticastSocket(group, 1, 1500, true))
+            {
+                var received = Receive(rx);
+                rx.Source = IPAddress.Parse("127.0.0.2");
+                tx.Send(new byte[] { 1 }, 1);
+                await Task.Delay(500);
+                Assert.False(received.Reader.TryRead(out _));
+                Assert.True(rx.Connected);
+
+                rx.Source = IPAddress.Loopback;
+                tx.Send(new byte[] { 2 }, 1);
+                Assert.Equal(new byte[] { 2 }, await UDPAsyncSocketTests.Next(received));
+                Assert.True(rx.Connected);
+            }
+        }
     }
 }
