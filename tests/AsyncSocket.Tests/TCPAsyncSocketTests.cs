@@ -121,22 +121,33 @@ namespace AsyncSocket.Tests
         }
 
         [Fact]
-        public async Task ServerDisposeClosesConnectedClients()
+        public async Task RemoveSocketAndServerDisposeCloseClients()
         {
-            var attempt = new TaskCompletionSource<bool>();
-            var accepted = new TaskCompletionSource<bool>();
-            var closed = new TaskCompletionSource<string>();
             var server = new TCPAsyncSocketServer(IPAddress.Loopback, 41004);
-            server.OnSocketAccept += s => accepted.TrySetResult(true);
-            var client = Connect(41004, Wait, attempt);
-            client.OnClose += (s, reason) => closed.TrySetResult(reason);
-            Assert.True(await attempt.Task.WaitAsync(Wait));
-            Assert.True(await accepted.Task.WaitAsync(Wait));
+            var removal = new TaskCompletionSource<string>();
+            server.OnSocketRemoval += (socket, reason) => removal.TrySetResult(reason);
+            var closed = new[] { new TaskCompletionSource<string>(), new TaskCompletionSource<string>() };
+            foreach (var onClose in closed)
+            {
+                var attempt = new TaskCompletionSource<bool>();
+                var accepted = new TaskCompletionSource<TCPAsyncSocket>();
+                server.OnSocketAccept += s => accepted.TrySetResult(s);
+                var client = Connect(41004, Wait, attempt);
+                client.OnClose += (s, reason) => onClose.TrySetResult(reason);
+                Assert.True(await attempt.Task.WaitAsync(Wait));
+                await accepted.Task.WaitAsync(Wait);
+            }
+            TCPAsyncSocket first = server.GetAllClients()[0];
+
+            server.RemoveSocket(first, "kicked");
+            Assert.Equal("kicked", await removal.Task.WaitAsync(Wait));
+            await closed[0].Task.WaitAsync(Wait);
+            Assert.DoesNotContain(first, server.GetAllClients());
+            Assert.Single(server.GetAllClients());
 
             server.Dispose();
-
-            await closed.Task.WaitAsync(Wait);
-            Assert.False(client.Connected);
+            await closed[1].Task.WaitAsync(Wait);
+            Assert.Empty(server.GetAllClients());
         }
     }
 }
