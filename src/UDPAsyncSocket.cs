@@ -141,12 +141,12 @@ namespace AsyncSocket
                         try
                         {
                             this.Init(socket, bufferSize);
-                            // Set only after the receive has been posted. A failure here leaves
-                            // the socket disconnected for the next tick to retry.
-                            this.Connected = true;
                         }
                         catch (Exception ex)
                         {
+                            // A failure here leaves the socket disconnected for the next tick to
+                            // retry.
+                            this.Connected = false;
                             Logger.Error("UDPAsyncSocket error initializing: " + receiveEndPoint?.ToString() + ",   " + ex?.ToString());
                         
                         }
@@ -272,6 +272,9 @@ namespace AsyncSocket
             CleanupSocket();
 
             this.udpClient = udpClient;
+            // Set before the receive is posted, since a datagram already queued completes it at
+            // once and ReceiveCallback ignores a receive while the socket is disconnected.
+            this.Connected = true;
 
             // A send-only socket is left unbound and posts no receive; the OS picks its port at
             // the first send.
@@ -337,7 +340,9 @@ namespace AsyncSocket
 
         void StartReceive()
         {
-            udpClient.BeginReceive(ReceiveCallback, null);
+            // A receive that completes at once has already run ReceiveCallback, which leaves the
+            // next receive to this loop, so a run of queued datagrams nests no calls.
+            while (udpClient.BeginReceive(ReceiveCallback, null).CompletedSynchronously && Connected) { }
         }
 
         void ReceiveCallback(IAsyncResult ar)
@@ -369,7 +374,8 @@ namespace AsyncSocket
 
                 // The next receive is posted only after the handler returns, so at most one
                 // receive is outstanding and packets arrive one at a time.
-                StartReceive();
+                if (!ar.CompletedSynchronously)
+                    StartReceive();
 
              
             }

@@ -1,5 +1,7 @@
 using System;
 using System.Net;
+using System.Net.Sockets;
+using System.Threading;
 using System.Threading.Channels;
 using System.Threading.Tasks;
 using AsyncSocket;
@@ -35,6 +37,37 @@ namespace AsyncSocket.Tests
                 var datagram = await Next(received);
                 Assert.Equal(new byte[] { 1, 2, 3 }, datagram.Data);
                 Assert.Equal(new IPEndPoint(IPAddress.Loopback, 41011), datagram.From);
+            }
+        }
+
+        [Fact]
+        public async Task DatagramQueuedWhileBindingIsReceived()
+        {
+            var target = new IPEndPoint(IPAddress.Loopback, 41018);
+            using (var flood = new UdpClient())
+            {
+                // Datagrams reach the port between its bind and the first receive, so that receive
+                // completes at once.
+                int sent = 0;
+                bool bound = false;
+                Task sending = Task.Run(() =>
+                {
+                    for (int i = 0; i < 1000000 && !Volatile.Read(ref bound); i++)
+                    {
+                        flood.Send(new byte[] { 1 }, 1, target);
+                        Interlocked.Increment(ref sent);
+                    }
+                });
+                SpinWait.SpinUntil(() => Volatile.Read(ref sent) > 0);
+                using (var rx = new UDPAsyncSocket(target.Port))
+                {
+                    Volatile.Write(ref bound, true);
+                    await sending;
+                    var received = Receive(rx);
+                    flood.Send(new byte[] { 2 }, 1, target);
+
+                    while ((await Next(received)).Data[0] != 2) { }
+                }
             }
         }
 
