@@ -6,7 +6,7 @@ namespace AsyncSocket
     /// <summary>
     /// Repeats the socket operation supplied by OnAsyncOpAction. Operations that complete
     /// synchronously loop here; pending ones continue from the Completed event. The chain ends on
-    /// an error or when the action performs nothing.
+    /// an error, when the action performs nothing, or after Stop.
     /// </summary>
     public class AsyncSocketOp : IDisposable
     {
@@ -93,7 +93,8 @@ namespace AsyncSocket
             bool opComplete = true;
             if (asyncArgs != null)
             {
-                while (!willRaiseEvent && opComplete && sktStarted)
+                // Stop clears isStarted, which ends the loop after the current pass.
+                while (!willRaiseEvent && opComplete && sktStarted && isStarted)
                 {
                     // Reset on every pass, so an action that throws or sets nothing ends the loop.
                     willRaiseEvent = false;
@@ -153,7 +154,7 @@ namespace AsyncSocket
                     res = true;
                 }
 
-                if (e.SocketError == SocketError.Success && 
+                if (e.SocketError == SocketError.Success && isStarted &&
                     ( res || (!res && e.BytesTransferred > 0)
                     ))
                 {

@@ -149,5 +149,20 @@ namespace AsyncSocket.Tests
             await closed[1].Task.WaitAsync(Wait);
             Assert.Empty(server.GetAllClients());
         }
+
+        [Fact]
+        public void AsyncSocketOpStopEndsARunningChain()
+        {
+            var op = new AsyncSocketOp(16);
+            int passes = 0;
+            // Every pass completes synchronously; only Stop, or the tenth pass, ends the chain.
+            op.OnAsyncOpAction += (SocketAsyncEventArgs args, ref bool willRaiseEvent, ref bool performed) =>
+            {
+                performed = ++passes < 10;
+                if (passes == 3) op.Stop();
+            };
+            op.Start();
+            Assert.Equal(3, passes);
+        }
     }
 }
