@@ -187,7 +187,8 @@ namespace AsyncSocket
                 Log.Error("Multicast socket failed, " + ex);
                 if (connected != null)
                 {
-                    connected.Shutdown(SocketShutdown.Both);
+                    // Shutdown throws on a socket that never connected; Close must still run.
+                    try { connected.Shutdown(SocketShutdown.Both); } catch { }
                     connected.Close();
                     connected = null;
                 }

@@ -1,4 +1,5 @@
 using System.Net;
+using System.Net.Sockets;
 using System.Threading.Channels;
 using System.Threading.Tasks;
 using AsyncSocket;
@@ -49,6 +50,19 @@ namespace AsyncSocket.Tests
                 tx.Send(new byte[] { 2 }, 1);
                 Assert.Equal(new byte[] { 2 }, await UDPAsyncSocketTests.Next(received));
                 Assert.True(rx.Connected);
+            }
+        }
+
+        [Fact]
+        public void FailedSetupThrowsNothingAndClosesTheSocket()
+        {
+            // 127.0.0.1 is no group, so the join is refused.
+            var notAGroup = new IPEndPoint(IPAddress.Loopback, 41022);
+            using (var socket = new AsyncMulticastSocket(notAGroup, 1, 1500, false))
+            {
+                Assert.False(socket.Connected);
+                // Binding without ReuseAddress succeeds only once the failed socket is closed.
+                new UdpClient(new IPEndPoint(IPAddress.Any, notAGroup.Port)).Dispose();
             }
         }
     }
