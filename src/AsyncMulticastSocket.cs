@@ -13,8 +13,8 @@ namespace AsyncSocket
     public delegate void ReceiveDataHandler(AsyncMulticastSocket socket, byte[] data);
 
     /// <summary>
-    /// UDP socket joined to EndPoint's multicast group. Any socket error closes it. While it is
-    /// closed, a 5 s timer tries to create it again.
+    /// UDP socket for EndPoint's multicast group, joined to it unless send-only. Any socket error
+    /// closes it. While it is closed, a 5 s timer tries to create it again.
     /// </summary>
     public class AsyncMulticastSocket : IDisposable
     {
@@ -158,10 +158,6 @@ namespace AsyncSocket
             try
             {
                 connected = new Socket(AddressFamily.InterNetwork, SocketType.Dgram, ProtocolType.Udp);
-                Log.Debug("Multicast Socket joining group: " + EndPoint.Address?.ToString());
-                connected.SetSocketOption(SocketOptionLevel.IP,
-                    SocketOptionName.AddMembership,
-                    new MulticastOption(EndPoint.Address));
                 // Must be set before Bind so other sockets can share the port.
                 connected.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.ReuseAddress, true);
 
@@ -176,8 +172,14 @@ namespace AsyncSocket
                 {
                     Log.Debug("Multicast Socket connecting to: " + EndPoint?.ToString());
                     // Bound only for receiving. A send-only socket gets an ephemeral port at its
-                    // first send.
+                    // first send, and joins no group, which sending to it does not need.
                     connected.Bind(new IPEndPoint(IPAddress.Any, EndPoint.Port));
+
+                    // Joined after the bind, as some platforms refuse a join on an unbound socket.
+                    Log.Debug("Multicast Socket joining group: " + EndPoint.Address?.ToString());
+                    connected.SetSocketOption(SocketOptionLevel.IP,
+                        SocketOptionName.AddMembership,
+                        new MulticastOption(EndPoint.Address));
                 }
 
                 return connected;
