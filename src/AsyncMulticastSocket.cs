@@ -205,7 +205,8 @@ namespace AsyncSocket
                 var sk = socket;
                 if(sk != null)
                 {
-                    sk.Shutdown(SocketShutdown.Both);
+                    // Shutdown throws on a socket that never connected; Close must still run.
+                    try { sk.Shutdown(SocketShutdown.Both); } catch { }
                     sk.Close();
                 }
             }
