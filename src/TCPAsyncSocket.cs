@@ -88,8 +88,9 @@ namespace AsyncSocket
         {
             System.GC.SuppressFinalize(this);
 
-            // Dispose does nothing on a socket that never connected or is already closing.
-            if(Connected)
+            // Also closes a socket that never connected, which drops a pending connect. Dispose
+            // does nothing on a socket that is already closing.
+            if(!isClosing)
             {
                 Close("TCPAsyncSocket.Dispose()");
             }
@@ -110,6 +111,8 @@ namespace AsyncSocket
             }
             catch (Exception e)
             {
+                // Ends the attempt as a failed connect does, so OnConnectAttempt tells the caller.
+                BeginConnectCallback(null);
                 Close("TCPAsyncSocket.ConnectAsync() failed");
             }
         }
@@ -118,12 +121,13 @@ namespace AsyncSocket
         void BeginConnectCallback(IAsyncResult res)
         {
             // The connect completion and the timeout both call this method, and whichever runs
-            // first clears the flag. The second caller then returns without doing anything.
-            if (!isWaitingForConnectCallback) return;
-            isWaitingForConnectCallback = false;
-
+            // first clears the flag under the lock. The second caller then returns without doing
+            // anything.
             lock (this)
             {
+                if (!isWaitingForConnectCallback) return;
+                isWaitingForConnectCallback = false;
+
                 if (connectCallback != null)
                     connectCallback.Stop();
                 // Remembered so that Close raises OnClose only for a connection that actually came
@@ -171,10 +175,13 @@ namespace AsyncSocket
         /// </summary>
         public void Close(string closeReason)
         {
-            // Close runs at most once. Later calls, including those from OnClose handlers, return
-            // here.
-            if (isClosing) return;
-            isClosing = true;
+            // Close runs at most once, also when two threads call it at once. Later calls,
+            // including those from OnClose handlers, return here.
+            lock (this)
+            {
+                if (isClosing) return;
+                isClosing = true;
+            }
             try
             {
                 if (Socket.Connected)
