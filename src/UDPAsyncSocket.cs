@@ -220,7 +220,7 @@ namespace AsyncSocket
             }
             catch(Exception ex)
             {
-              
+                Logger.Error("UDPAsyncSocket error binding: " + receiveEndPoint?.ToString() + ",   " + ex);
 
                 try
                 {
@@ -241,6 +241,10 @@ namespace AsyncSocket
 
             // Nb. if you want to receive your own packets you should set the
             // MulticastLoopback socket option to 1.
+
+            // With no groups to join, the host name is not looked up, so a socket binds even
+            // where it does not resolve.
+            if (multicastAddresses.Length == 0) return;
 
             var hostEntry = Dns.GetHostEntry(Dns.GetHostName());
             var ips = hostEntry.AddressList;
