@@ -10,7 +10,7 @@ namespace AsyncSocket
     {
         private Timer timer;
         private TaskTimerDelegate taskTimerDelegate;
-        private bool lockCallback;
+        private int lockCallback;
 
         public TaskTimer(TaskTimerDelegate taskTimerDelegate, int interval)
         {
@@ -20,13 +20,13 @@ namespace AsyncSocket
 
         void Callback(object obj)
         {
-            // Skips a tick while the previous run is still in progress. Exceptions are swallowed
-            // so the timer keeps firing.
-            if (this.taskTimerDelegate != null && ! lockCallback)
+            // Skips a tick while the previous run is still in progress; the flag is taken
+            // atomically, so two ticks cannot both run. Exceptions are swallowed so the timer
+            // keeps firing.
+            if (this.taskTimerDelegate != null && Interlocked.CompareExchange(ref lockCallback, 1, 0) == 0)
             {
                 try
                 {
-                    lockCallback = true;
                     taskTimerDelegate();
                 }
                 catch(Exception)
@@ -35,7 +35,7 @@ namespace AsyncSocket
                 }
                 finally
                 {
-                    lockCallback = false;
+                    Interlocked.Exchange(ref lockCallback, 0);
                 }
             }
         }
