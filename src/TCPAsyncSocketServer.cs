@@ -174,8 +174,9 @@ namespace AsyncSocket
 
         void RemoveDisconnectedSockets()
         {
-            // Iterates over a copy because RemoveSocket changes the list.
-            foreach (var asyncSocket in connectedSockets.ToArray())
+            // Iterates over a copy taken under the lock, because clients are added and removed
+            // meanwhile.
+            foreach (var asyncSocket in GetAllClients())
             {
                 if (!asyncSocket.Connected)
                 {
