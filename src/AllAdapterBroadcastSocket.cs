@@ -163,6 +163,8 @@ namespace AsyncSocket
             timer.Elapsed -= new ElapsedEventHandler(timer_Elapsed);
             timer.Dispose();
 
+            // Waits for a rescan that is still running, so it adds no socket after the clear.
+            lock(this)
             lock(socketMap)
             {
                 foreach (var sktPair in socketMap)
