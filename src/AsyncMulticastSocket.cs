@@ -97,7 +97,7 @@ namespace AsyncSocket
 
         private void TryReconnect()
         {
-            Socket s = TryConnnect();
+            Socket s = TryOpenSocket();
             if (s != null)
             {
                 try
@@ -152,47 +152,47 @@ namespace AsyncSocket
             }
         }
 
-        private Socket TryConnnect()
+        private Socket TryOpenSocket()
         {
-            Socket connected = null;
+            Socket newSocket = null;
             try
             {
-                connected = new Socket(AddressFamily.InterNetwork, SocketType.Dgram, ProtocolType.Udp);
+                newSocket = new Socket(AddressFamily.InterNetwork, SocketType.Dgram, ProtocolType.Udp);
                 // Must be set before Bind so other sockets can share the port.
-                connected.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.ReuseAddress, true);
+                newSocket.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.ReuseAddress, true);
 
 
                 // Own sends are delivered to local receivers as well.
-                connected.SetSocketOption(SocketOptionLevel.IP, SocketOptionName.MulticastLoopback, true);
+                newSocket.SetSocketOption(SocketOptionLevel.IP, SocketOptionName.MulticastLoopback, true);
 
                 Log.Debug("Multicast Socket TTL=" + ttl + " for " + EndPoint.Address?.ToString());
-                connected.SetSocketOption(SocketOptionLevel.IP, SocketOptionName.MulticastTimeToLive, ttl);
+                newSocket.SetSocketOption(SocketOptionLevel.IP, SocketOptionName.MulticastTimeToLive, ttl);
 
                 if (!txOnly)
                 {
                     Log.Debug("Multicast Socket connecting to: " + EndPoint?.ToString());
                     // Bound only for receiving. A send-only socket gets an ephemeral port at its
                     // first send, and joins no group, which sending to it does not need.
-                    connected.Bind(new IPEndPoint(IPAddress.Any, EndPoint.Port));
+                    newSocket.Bind(new IPEndPoint(IPAddress.Any, EndPoint.Port));
 
                     // Joined after the bind, as some platforms refuse a join on an unbound socket.
                     Log.Debug("Multicast Socket joining group: " + EndPoint.Address?.ToString());
-                    connected.SetSocketOption(SocketOptionLevel.IP,
+                    newSocket.SetSocketOption(SocketOptionLevel.IP,
                         SocketOptionName.AddMembership,
                         new MulticastOption(EndPoint.Address));
                 }
 
-                return connected;
+                return newSocket;
             }
             catch(Exception ex)
             {
                 Log.Error("Multicast socket failed, " + ex);
-                if (connected != null)
+                if (newSocket != null)
                 {
                     // Shutdown throws on a socket that never connected; Close must still run.
-                    try { connected.Shutdown(SocketShutdown.Both); } catch { }
-                    connected.Close();
-                    connected = null;
+                    try { newSocket.Shutdown(SocketShutdown.Both); } catch { }
+                    newSocket.Close();
+                    newSocket = null;
                 }
             }
             return null;

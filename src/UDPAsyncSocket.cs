@@ -133,7 +133,7 @@ namespace AsyncSocket
                     }
                     catch{}
 
-                    UdpClient socket = TryConnnect();
+                    UdpClient socket = TryOpenSocket();
                         
                             
                     if (socket != null)
@@ -182,7 +182,7 @@ namespace AsyncSocket
 
 
 
-        UdpClient TryConnnect()
+        UdpClient TryOpenSocket()
         {
             UdpClient udpClient = new UdpClient();
             Socket sock = udpClient.Client;
