@@ -145,18 +145,17 @@ namespace AsyncSocket
                     del(e);
                 }
 
-                bool res = false;
+                bool isDatagramReceive = false;
                 // A receive may return zero bytes for an empty datagram. Any other operation that
                 // moves zero bytes ends the chain.
                 if (e.LastOperation == SocketAsyncOperation.ReceiveFrom ||
                    e.LastOperation == SocketAsyncOperation.ReceiveMessageFrom)
                 {
-                    res = true;
+                    isDatagramReceive = true;
                 }
 
                 if (e.SocketError == SocketError.Success && isStarted &&
-                    ( res || (!res && e.BytesTransferred > 0)
-                    ))
+                    (isDatagramReceive || e.BytesTransferred > 0))
                 {
                     StartAsyncOp(e);
                 }
