@@ -109,7 +109,7 @@ namespace AsyncSocket
                     connectCallback = DelayedCallback.Invoke(timeout, new AsyncCallback(BeginConnectCallback), new object[] { null });
                 }
             }
-            catch (Exception e)
+            catch (Exception)
             {
                 // Ends the attempt as a failed connect does, so OnConnectAttempt tells the caller.
                 BeginConnectCallback(null);
@@ -193,7 +193,7 @@ namespace AsyncSocket
                 Socket.Close();
 
             }
-            catch (Exception e) { }
+            catch (Exception) { }
 
             sendBuffer.Clear();
 
@@ -225,7 +225,7 @@ namespace AsyncSocket
 
 
             // Cleared before raising, so OnClose is raised at most once per connection.
-            if (lastConnectState == true)
+            if (lastConnectState)
             {
                 lastConnectState = false;
 
@@ -258,7 +258,7 @@ namespace AsyncSocket
                 willRaiseEvent = Socket.ReceiveAsync(eventArgs);
                 wasOpPerformed = true;
             }
-            catch (Exception e)
+            catch (Exception)
             {
                 Close("TCPAsyncSocket recv failed");
             }
@@ -279,7 +279,7 @@ namespace AsyncSocket
                         if (OnReceiveData != null)
                             OnReceiveData(this);
                     }
-                    catch (Exception e)
+                    catch (Exception)
                     {
 
                     }
@@ -332,7 +332,7 @@ namespace AsyncSocket
                     wasOpPerformed = true;
                 }
             }
-            catch (Exception e)
+            catch (Exception)
             {
                 Close("TCPAsyncSocket send failed");
             }
