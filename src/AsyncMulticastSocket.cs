@@ -79,7 +79,7 @@ namespace AsyncSocket
         private void reconnectTimer_Tick(object sender, ElapsedEventArgs e)
         {
             // With a zero timeout, a tick that arrives during another attempt is skipped.
-            if (System.Threading.Monitor.TryEnter(connectTimerLock, TimeSpan.FromSeconds(0)))
+            if (System.Threading.Monitor.TryEnter(connectTimerLock, TimeSpan.Zero))
             {
                 try
                 {

@@ -40,9 +40,9 @@ namespace AsyncSocket
         }
         public void Start(TimeSpan delay)
         {
-            // A period of -1 ms means the timer fires only once.
+            // An infinite period means the timer fires only once.
             lock (this)
-                timer = new Timer(Callback, null, delay, TimeSpan.FromMilliseconds(-1));
+                timer = new Timer(Callback, null, delay, Timeout.InfiniteTimeSpan);
         }
 
         public void Stop()
