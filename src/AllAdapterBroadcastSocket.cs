@@ -62,7 +62,7 @@ namespace AsyncSocket
         }
 
         void socket_OnReceiveData(UDPAsyncSocket asyncSocket, byte[] data, IPEndPoint remoteEndPoint, 
-            System.Net.IPAddress interfaceIP)
+            IPAddress interfaceIP)
         {
             FireReceivedDataEvent(asyncSocket, data, remoteEndPoint, interfaceIP);
         }
@@ -102,7 +102,7 @@ namespace AsyncSocket
             
             // Each socket is bound to one adapter address, so the broadcast is sent once per
             // adapter.
-            IPEndPoint destEndPoint = new System.Net.IPEndPoint(IPAddress.Broadcast, broadcastPort);
+            IPEndPoint destEndPoint = new IPEndPoint(IPAddress.Broadcast, broadcastPort);
             
             foreach (UDPAsyncSocket socket in sockets)
             {

@@ -10,7 +10,7 @@ namespace AsyncSocket
     /// FIFO byte queue. Writes append nodes and reads consume from the front. Length is the number
     /// of bytes queued. Reads never block.
     /// </summary>
-    public class LinkedListStream : System.IO.Stream
+    public class LinkedListStream : Stream
     {
         readonly LinkedList<ByteArrayNode> list;
         int length;
@@ -279,12 +279,12 @@ namespace AsyncSocket
 
         public override long Seek(long offset, SeekOrigin origin)
         {
-            throw new System.NotImplementedException("Stream not seekable.");
+            throw new NotImplementedException("Stream not seekable.");
         }
 
         public override void SetLength(long value)
         {
-            throw new System.NotImplementedException("Stream not seekable.");
+            throw new NotImplementedException("Stream not seekable.");
         }   
     }
 

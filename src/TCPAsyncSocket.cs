@@ -86,7 +86,7 @@ namespace AsyncSocket
 
         public void Dispose()
         {
-            System.GC.SuppressFinalize(this);
+            GC.SuppressFinalize(this);
 
             // Also closes a socket that never connected, which drops a pending connect. Dispose
             // does nothing on a socket that is already closing.

@@ -147,7 +147,7 @@ namespace AsyncSocket
                             // A failure here leaves the socket disconnected for the next tick to
                             // retry.
                             this.Connected = false;
-                            Logger.Error("UDPAsyncSocket error initializing: " + receiveEndPoint?.ToString() + ",   " + ex?.ToString());
+                            Logger.Error("UDPAsyncSocket error initializing: " + receiveEndPoint?.ToString() + ",   " + ex);
                         
                         }
 
@@ -192,7 +192,7 @@ namespace AsyncSocket
                 sock.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.Broadcast, true);
             }
 
-            sock.SetSocketOption(SocketOptionLevel.IP, System.Net.Sockets.SocketOptionName.PacketInformation, true);
+            sock.SetSocketOption(SocketOptionLevel.IP, SocketOptionName.PacketInformation, true);
 
             if (IsWindows())
             {
@@ -237,7 +237,7 @@ namespace AsyncSocket
         private void SetMulticast(Socket sock)
         {
             // Set multicast options
-            sock.SetSocketOption(SocketOptionLevel.IP, System.Net.Sockets.SocketOptionName.MulticastTimeToLive, 1); //this could be 3, dunno
+            sock.SetSocketOption(SocketOptionLevel.IP, SocketOptionName.MulticastTimeToLive, 1); //this could be 3, dunno
 
             // Nb. if you want to receive your own packets you should set the
             // MulticastLoopback socket option to 1.
@@ -294,7 +294,7 @@ namespace AsyncSocket
 
         public void Dispose()
         {
-            System.GC.SuppressFinalize(this);
+            GC.SuppressFinalize(this);
             Close();
         }
 
