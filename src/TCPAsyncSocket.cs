@@ -88,12 +88,9 @@ namespace AsyncSocket
         {
             GC.SuppressFinalize(this);
 
-            // Also closes a socket that never connected, which drops a pending connect. Dispose
-            // does nothing on a socket that is already closing.
-            if(!isClosing)
-            {
-                Close("TCPAsyncSocket.Dispose()");
-            }
+            // Also closes a socket that never connected, which drops a pending connect. Close
+            // itself does nothing on a socket that is already closing.
+            Close("TCPAsyncSocket.Dispose()");
         }
 
         public void ConnectAsync(IPAddress ip, int port, TimeSpan timeout)
